@@ -5,10 +5,8 @@ using System.Security.Cryptography;
 
 using System.Security.Cryptography.Xml;
 using Microsoft.Web.Services3.Design;
-using Microsoft.Web.Services3.Messaging;
 using Microsoft.Web.Services3.Security.Tokens;
 using Microsoft.Web.Services3.Security;
-using Microsoft.Web.Services3.Security.X509;
 
 using CAPICOM;
 
