@@ -8,7 +8,7 @@ using Xunit;
 namespace ConexionPlatino.Tests
 {
     [Collection("Almacen")]
-    public class FirmaTests
+    public class FirmaTests : IDisposable
     {
         private const string Filtro = "AC PRUEBAS PLATINO";
         private readonly Almacen almacen;
@@ -22,6 +22,11 @@ namespace ConexionPlatino.Tests
             Directory.CreateDirectory(dir);
             fichero = Path.Combine(dir, "doc.txt");
             File.WriteAllText(fichero, "Documento de prueba");
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(Path.GetDirectoryName(fichero), true);
         }
 
         private static string Serie(XmlElement firma)
