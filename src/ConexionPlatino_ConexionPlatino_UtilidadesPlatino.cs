@@ -135,8 +135,9 @@ namespace ConexionPlatino
                 SignedXml signedXml = new SignedXml();
                 signedXml.LoadXml((XmlElement)nodeSigned[0]);
 
-                // Check the signature and return the result.
-                estado = certificate != null ? signedXml.CheckSignature(certificate, true) : signedXml.CheckSignature();
+                // Check the signature and return the result. Sin certificado se usa el que lleva incluido la firma.
+                if (certificate == null) certificate = new X509Certificate2(Convert.FromBase64String(certificadoFirma(nodeSigned[0].OuterXml)));
+                estado = signedXml.CheckSignature(certificate, true);
          
             }
             catch { }

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Xml;
 using Xunit;
@@ -71,6 +73,14 @@ namespace ConexionPlatino.Tests
             valor.InnerText = "A" + valor.InnerText.Substring(1);
             Assert.False(util.ValidarFirmaEnveloped(rota.OuterXml, bytes, almacen.Certificado));
             Assert.False(util.ValidarFirmaEnveloped("<no-es-firma/>", bytes, null));
+
+            // Sin certificado dado se comprueba con el certificado de la firma, no con otra clave que lleve
+            XmlDocument otra = new XmlDocument();
+            otra.LoadXml(util.FirmarFicheroEnveloped(fichero, almacen.Otro, null).OuterXml);
+            otra.GetElementsByTagName("X509Certificate")[0].InnerText = Convert.ToBase64String(almacen.Certificado.RawData);
+            XmlNode clave = otra.GetElementsByTagName("KeyValue")[0];
+            clave.ParentNode.ReplaceChild(otra.ImportNode(new RSAKeyValue((RSA)almacen.Otro.PublicKey.Key).GetXml(), true), clave);
+            Assert.False(util.ValidarFirmaEnveloped(otra.OuterXml, bytes, null));
         }
 
         [Fact]
