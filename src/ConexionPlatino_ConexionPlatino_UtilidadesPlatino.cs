@@ -320,9 +320,9 @@ namespace ConexionPlatino
             file.XmlResolver = null;
             FileInfo finfo = new FileInfo(fichero);
 
-            string[] a = {"_firmado", "."};
-            string[] s = finfo.Name.Split(a, StringSplitOptions.None);
-            int npartes = s.Length - 2;
+            string[] a = {"_firmado"};
+            string[] s = Path.GetFileNameWithoutExtension(finfo.Name).Split(a, StringSplitOptions.None);
+            int npartes = s.Length - 1;
             int nfirmas;
 
             if (npartes == 0)

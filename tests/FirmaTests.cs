@@ -116,6 +116,10 @@ namespace ConexionPlatino.Tests
 
             Assert.Equal(firmado, util.CreateFicheroSignatureUnifica(firmado, util.FirmarFicheroEnveloped(firmado, almacen.Certificado, null)));
             Assert.Equal(1, Firmas(firmado + "_sign"));
+
+            string conPunto = Path.Combine(Path.GetDirectoryName(fichero), "informe.v2.txt");
+            File.Copy(fichero, conPunto);
+            Assert.EndsWith("informe.v2_firmado.txt", util.CreateFicheroSignatureUnifica(conPunto, util.FirmarFicheroEnveloped(conPunto, almacen.Certificado, null)));
         }
 
         [Fact]
