@@ -465,6 +465,8 @@ namespace ConexionPlatino
                     }
                     catch { }
 
+                    // Solo se mira la firma nFirma
+                    break;
                 }
 
             }

@@ -141,6 +141,13 @@ namespace ConexionPlatino.Tests
             Assert.Equal(Convert.ToBase64String(almacen.Certificado.RawData), util.certificadoFirma(firma.OuterXml));
             Assert.Equal("Jefe de servicio", util.dameCargoFirma(firma.OuterXml));
             Assert.Equal("", util.dameCargoFirma(util.FirmarFicheroEnveloped(fichero, almacen.Otro, null).OuterXml));
+
+            // Si la firma pedida no lleva NIF no se devuelven los datos de la siguiente
+            XmlElement sinNif = util.FirmarFicheroEnveloped(fichero, almacen.Certificado, null);
+            sinNif["KeyInfo"]["X509Data"]["X509IssuerSerial"]["X509IssuerName"].InnerText = "CN=SIN NIF";
+            firmado = util.CreateFicheroSignatureUnifica(fichero, sinNif);
+            string dos = util.CreateFicheroSignatureUnifica(firmado, util.FirmarFicheroEnveloped(firmado, almacen.Otro, null));
+            Assert.False(util.informacionFirma(dos, new InformacionFirmaPLatino(), 0));
         }
 
         private static void ComprobarPkcs7(string firma, byte[] contenido, bool detached)
