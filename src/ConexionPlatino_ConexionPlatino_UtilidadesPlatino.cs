@@ -42,6 +42,7 @@ namespace ConexionPlatino
                 storec.Open(OpenFlags.ReadOnly);
                 X509Certificate2Collection collection =
                    storec.Certificates.Find(X509FindType.FindBySerialNumber, selectedCert.SerialNumber.ToLower(), false);
+                storec.Close();
                 X509cert = collection[0];
             }
             else
