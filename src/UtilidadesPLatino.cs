@@ -92,7 +92,6 @@ namespace ConexionPlatino
 
             // Compute and add the signature.
             signedXml.ComputeSignature();
-            String x = signedXml.ToString();
             XmlElement xmlelement = signedXml.GetXml();
 
 
